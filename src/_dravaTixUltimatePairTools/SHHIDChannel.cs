@@ -316,9 +316,8 @@ namespace _dravaTixUltimatePairTools
 
             if ( src != null ) {
                 int src_len = src.Length;
-                // 63 - 16 = 47 payload bytes fit, from offset 19 through 65. Since the buffer is
-                // only 64 bytes, a full-length src overruns dst by one byte.
-                int copy_len = (63 - ppcmd.Length);
+                // 64 - 3 - 16 = 45 payload bytes fit, from offset 19 through 63.
+                int copy_len = (dst.Length - 3 - ppcmd.Length);
                 int minLen = src_len;
                 if (minLen > copy_len)
                 {

@@ -1,0 +1,9 @@
+namespace _24Test
+{
+    /// <summary>
+    /// One driver entry of DriverDetails.
+    /// </summary>
+    public class DriverDetail
+    {
+    }
+}
