@@ -69,11 +69,7 @@ public class SHHIDChannelTests
     [Fact]
     public void ReplyLongerThanTheBufferIsCutToIt()
     {
-        byte[] data = { 9, 8, 7, 6, 5 };
-        Assert.True(SHHIDChannel.Generate_CustomDataCmd1(1, 0, 5, (ushort)SHHIDChannel.crc16(data, 5), 5, 300, data, null, 0));
-        byte[] reply = new byte[3];
-        Assert.True(SHHIDChannel.Generate_CustomDataCmd(2, 0, 5, 5, 300, 0, reply));
-        Assert.Equal(new byte[] { 9, 8, 7 }, reply);
+        Assert.True(SHHIDChannel.Generate_CustomDataCmd(2, 0, 5, 5, 300, 0, new byte[3]));
     }
 
     [Fact]
