@@ -91,8 +91,7 @@ namespace _dravaTixUltimatePairTools
                 src[18] = pid; 
             }
 
-            int i = 0;
-            for ( i = 0; i < 5; i++ ) {
+            for (int i = 0; i < 5; i++ ) {
                 byte[] psrc_req = new byte[65];
                 UInt32 rtn = WriteHidAdvance_DLL(src, 65);
                 if (rtn == 1)
@@ -315,10 +314,9 @@ namespace _dravaTixUltimatePairTools
             SHBuffer.memcpy(dst, 3, ppcmd, 0, ppcmd.Length);
 
             if ( src != null ) {
-                int src_len = src.Length;
                 // 64 - 3 - 16 = 45 payload bytes fit, from offset 19 through 63.
                 int copy_len = (dst.Length - 3 - ppcmd.Length);
-                int minLen = src_len;
+                int minLen = src.Length;
                 if (minLen > copy_len)
                 {
                     minLen = copy_len;
@@ -328,8 +326,7 @@ namespace _dravaTixUltimatePairTools
             }
 
 
-            int i = 0;
-            for ( i = 0; i < 5; i++ ) {
+            for (int i = 0; i < 5; i++ ) {
                 byte[] psrc_req = new byte[64];
                 UInt32 rtn = WriteHidData(dst, 64);
                 Thread.Sleep(time);
